@@ -32,6 +32,8 @@ namespace BraveRia
         /// ResinMin is also the stack size shown in the resin help hint.
         /// </summary>
         public const int ResinMin = 16, ResinMax = 32, FuelMax = 4;
+        public const int Cap = ResinMax, MinToMix = ResinMin;
+        public const string Empty = "empty", Filled = "filled", Hot = "hot";
         public const float BurnPerLog = 120f, HeatTime = 45f, CoolTime = 150f;
 
         /// <summary>

@@ -9,10 +9,10 @@ namespace BraveRia
     {
         public float TowSpeed = 1.6f;            // cart target speed, m/s
         public float TowTurnDegPerSec = 40f;     // cart yaw rate limit
-        public float TowHitch = 3.1f;
+        public float TowHitch = 3.1f;            // position to hitch point, backwards along forward
         public float TowGrab = 2.6f;             // grab radius around a standing player
         public float TowBreak = 3.2f;            // distance where the rope breaks
-        public float TowSlow = 0.45f;
+        public float TowSlow = 0.45f;            // taken off the tower's walkspeed while towing
         public float WheelCircumference = 1.96f; // rolling distance per revolution
     }
 }

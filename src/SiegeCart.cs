@@ -17,35 +17,6 @@ using Vintagestory.API.Server;
 
 namespace BraveRia
 {
-    public class CartProps
-    {
-        /// <summary>
-        /// Distance from the entity's position to the hitch point, measured against the forward
-        /// direction.
-        /// </summary>
-        public double TowHitch = 0.7;
-        /// <summary>
-        /// Greatest hitch-to-agent distance at which Grab succeeds; it is compared squared, so 3.0
-        /// allows up to 9 squared units.
-        /// </summary>
-        public double TowGrab = 3.0;
-        /// <summary>
-        /// Horizontal hitch-to-agent distance beyond which Tick releases the tow.
-        /// </summary>
-        public double TowBreak = 6.0;
-        public float TowSpeed = 1.75f;
-        public float TowTurnDegPerSec = 100f;
-        /// <summary>
-        /// Set negated on the tower's walkspeed stat under TowStat while towing, and removed on
-        /// release.
-        /// </summary>
-        public int TowSlow = 70;
-        /// <summary>
-        /// Distance per full wheel turn; RollFrame spreads it over RollFrames frames.
-        /// </summary>
-        public double WheelCircumference = 4.05;
-    }
-
     /// <summary>
     /// Towing for a wheeled siege entity. Yaw and forward travel follow the towing agent, but stop at solid blocks.
     /// </summary>
