@@ -446,6 +446,7 @@ namespace BraveRia
         {
             // Registered in Start so that both server and client know the entity class.
             api.RegisterEntity("LHInsignia.SiegeRam", typeof(EntitySiegeRam));
+            api.RegisterBlockClass("BraveRia.SiegeLadder", typeof(BlockSiegeLadder));
         }
 
         public override void StartServerSide(ICoreServerAPI api)
