@@ -178,7 +178,7 @@ namespace Host
         public void Wait(float seconds)
         {
             var cs = G.Client;
-            cs.WorldImpl.Particles = 0; cs.MeshesUploaded = cs.MeshesDrawn = cs.Rects = cs.Shakes = 0; cs.Shake = 0; cs.Textures.Clear(); cs.WorldImpl.Highlights.Clear();
+            cs.WorldImpl.Particles = 0; cs.MeshesUploaded = cs.MeshesDrawn = cs.Rects = cs.Shakes = 0; cs.Shake = 0; cs.Textures.Clear();
             for (int i = 0; i < (int)Math.Round(seconds * 20); i++) G.Step();
             var drew = new List<string>();
             if (cs.WorldImpl.Particles > 0) drew.Add($"particles {cs.WorldImpl.Particles}");
@@ -188,6 +188,7 @@ namespace Host
             foreach (var kv in cs.WorldImpl.Highlights) drew.Add($"highlight slot {kv.Key}: {kv.Value} blocks");
             if (cs.Shakes > 0) drew.Add($"camera shake {cs.Shake:0.##}");
             if (drew.Count > 0) Game.Out("[client drew] " + string.Join("; ", drew));
+            cs.WorldImpl.Highlights.Clear();
         }
 
         void Place(BlockPos pos)
