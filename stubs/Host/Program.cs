@@ -74,6 +74,7 @@ namespace Host
                         var sel = new BlockSelection { Position = Pos(a, 1), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0.5, 0.5) };
                         G.Client.WorldImpl.GetBlock(sel.Position)?.OnBlockInteractStart(G.Client.WorldImpl, CP, sel);
                         G.Server.WorldImpl.GetBlock(sel.Position)?.OnBlockInteractStart(G.Server.WorldImpl, SP, sel);
+                        G.Sync();
                         break;
                     }
                     case "useitem":
