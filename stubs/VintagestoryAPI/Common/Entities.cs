@@ -125,7 +125,12 @@ namespace Vintagestory.API.Common.Entities
         public RunningAnimation GetAnimationState(string anim) => anim != null && Active.TryGetValue(anim, out var r) ? r : null;
         public void OnFrame(float dt)
         {
-            foreach (var r in Active.Values) r.CurrentFrame += dt * 30 * r.meta.AnimationSpeed;
+            foreach (var r in Active.Values)
+            {
+                int frames = entity.Properties?.Client?.LoadedShape?.Animations?.FirstOrDefault(a => a.Code == r.meta.Animation)?.QuantityFrames ?? 0;
+                r.CurrentFrame += dt * 30 * r.meta.AnimationSpeed;
+                if (frames > 0 && r.meta.AnimationSpeed > 0) r.CurrentFrame %= frames;
+            }
         }
     }
 
