@@ -22,7 +22,7 @@ namespace Host
         public static string AssetsDir => Path.Combine(AppContext.BaseDirectory, "assets");
         public class PlayerPair { public Player Server, Client; }
 
-        public long Ms;
+        public long Ms = 1000; // a world that has been running a while: 0 reads as "never" to callers
         public long NextEntityId = 1;
         public readonly Random Rand = new Random(7);
         public readonly Dictionary<(int, int, int), int> Grid = new Dictionary<(int, int, int), int>();

@@ -161,7 +161,7 @@ namespace Host
         IServerNetworkAPI ICoreServerAPI.Network => this;
         public IServerAPI Server => this;
         public IServerConfig Config => this;
-        public bool AllowPvP => true;
+        public bool AllowPvP { get; set; } = true;
         public IWorldManagerAPI WorldManager => this;
         public bool HasChunk(int chunkX, int chunkY, int chunkZ, IServerPlayer player) => true;
     }

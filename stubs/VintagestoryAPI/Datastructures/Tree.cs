@@ -245,7 +245,7 @@ namespace Vintagestory.API.Datastructures
 
         public JsonObject(JToken token) { Token = token; }
 
-        public JsonObject this[string key] => new JsonObject((Token as JObject)?[key]);
+        public JsonObject this[string key] => new JsonObject((Token as JObject)?.GetValue(key, StringComparison.OrdinalIgnoreCase));
         public bool Exists => Token != null && Token.Type != JTokenType.Null && Token.Type != JTokenType.Undefined;
 
         /// <summary>Fills the public fields and properties of T (names matched ignoring case); missing gives default(T).</summary>
