@@ -87,6 +87,7 @@ namespace Host
                         G.Client.WorldImpl.GetItem(st.Code)?.OnHeldInteractStart(Hand, CE, sel, null, true, ref h);
                         h = EnumHandHandling.NotHandled;
                         st.Collectible.OnHeldInteractStart(Hand, SE, sel, null, true, ref h);
+                        G.Sync();
                         break;
                     }
                     case "break": G.Server.WorldImpl.BreakBlock(Pos(a, 1), SP); G.Sync(); break;
@@ -102,6 +103,7 @@ namespace Host
                         if (se == null) { Game.Out("no entity " + id); break; }
                         ce?.OnInteract(CE, Hand, ce.Pos.XYZ, mode);
                         se.OnInteract(SE, Hand, se.Pos.XYZ, mode);
+                        G.Sync();
                         break;
                     }
                     case "mouse":
