@@ -50,7 +50,6 @@ namespace Host
                     var sys = (ModSystem)Activator.CreateInstance(t);
                     if (sys.ShouldLoad(side.Side)) side.Loader.Systems.Add(sys);
                 }
-                side.Loader.Systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
                 foreach (var s in side.Loader.Systems) s.Start(side);
                 LoadAssets(side);
                 foreach (var s in side.Loader.Systems) s.AssetsFinalize(side);
@@ -156,7 +155,6 @@ namespace Host
         static void Fill(CollectibleObject c, string dom, string code, List<(string g, string v)> vars, JObject o)
         {
             c.Code = new AssetLocation(dom, code);
-            c.Class = (string)P(o, "class");
             c.Attributes = Attr(o);
             c.MaxStackSize = (int?)P(o, "maxstacksize") ?? 64;
             foreach (var (g, v) in vars) c.Variant[g] = v;
@@ -177,7 +175,6 @@ namespace Host
             Players.Add(pair);
             var e = (EntityPlayer)Server.CreateEntity(Server.WorldImpl.GetEntityType(new AssetLocation("game:player")));
             e.PlayerUID = name; e.Player = pair.Server;
-            e.GiveTo = (slot, st) => inv.Give(st);
             e.Pos.X = at.X; e.Pos.Y = at.Y; e.Pos.Z = at.Z;
             Server.WorldImpl.SpawnEntity(e);
             pair.Server.Entity = e;
@@ -223,7 +220,7 @@ namespace Host
                     if (ce is EntityPlayer cp && se is EntityPlayer sp)
                     {
                         var pair = Players.First(p => p.Server.PlayerUID == sp.PlayerUID);
-                        cp.PlayerUID = sp.PlayerUID; cp.Player = pair.Client; cp.Controls = sp.Controls; cp.GiveTo = sp.GiveTo;
+                        cp.PlayerUID = sp.PlayerUID; cp.Player = pair.Client; cp.Controls = sp.Controls;
                         pair.Client.Entity = cp;
                     }
                     cw.SpawnEntity(ce);
@@ -231,9 +228,7 @@ namespace Host
                 }
                 else
                 {
-                    float yaw = ce.Pos.Yaw;
                     ce.Pos.SetFrom(se.Pos);
-                    if (ce.Properties.Client?.LoadedShape != null && ce.GetType().Assembly != typeof(Entity).Assembly) ce.Pos.Yaw = yaw;
                     ce.WatchedAttributes.SyncFrom(se.WatchedAttributes);
                 }
                 if (ce.ShapeModified) Tesselate(ce);
@@ -286,7 +281,9 @@ namespace Host
                 fresh.Pos = pos; fresh.Block = be.Block;
                 sw.BlockEntities[pos] = fresh;
                 fresh.Initialize(Server);
-                fresh.FromTreeAttributes(new TreeAttribute().Also(t => t.FromBytes(tree.ToBytes())), sw);
+                var saved = new TreeAttribute();
+                saved.FromBytes(tree.ToBytes());
+                fresh.FromTreeAttributes(saved, sw);
                 sw.DirtyBlockEntities.Add(pos);
             }
             foreach (var e in sw.Entities.Values.ToList())
@@ -311,10 +308,5 @@ namespace Host
             Client.Events.DropCallbacks();
             Sync();
         }
-    }
-
-    static class Ext
-    {
-        public static T Also<T>(this T t, Action<T> a) { a(t); return t; }
     }
 }

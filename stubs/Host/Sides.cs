@@ -189,7 +189,7 @@ namespace Host
         public int FrameHeight => 1080;
         public float[] CameraMatrixOriginf => new float[16];
         public float[] CurrentProjectionMatrix => new float[16];
-        public MeshRef UploadMesh(MeshData data) { MeshesUploaded++; return new MeshRef { VerticesCount = data.VerticesCount, IndicesCount = data.Indices.Count }; }
+        public MeshRef UploadMesh(MeshData data) { MeshesUploaded++; return new MeshRef { VerticesCount = data.VerticesCount }; }
         public void DeleteMesh(MeshRef vao) { }
         public void RenderMesh(MeshRef meshRef) => MeshesDrawn++;
         public void GlDisableCullFace() { }

@@ -33,7 +33,7 @@ namespace Host
         public readonly ItemSlot[] Hotbar = Enumerable.Range(0, 10).Select(_ => new ItemSlot()).ToArray();
         public int Active;
         public ItemSlot ActiveHotbarSlot => Hotbar[Active];
-        public bool Give(ItemStack st)
+        public bool TryGiveItemstack(ItemStack st)
         {
             foreach (var s in Hotbar)
                 if (s.Itemstack != null && s.Itemstack.Code.Equals(st.Code) && s.Itemstack.StackSize + st.StackSize <= (st.Collectible?.MaxStackSize ?? 64))

@@ -39,17 +39,16 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public class MeshRef { public int VerticesCount, IndicesCount; }
+    public class MeshRef { public int VerticesCount; }
 
+    /// <summary>Counts what is added; nothing is drawn.</summary>
     public class MeshData
     {
-        public List<float> Xyz = new List<float>();
-        public List<int> Indices = new List<int>();
         public MeshData(int capacityVertices, int capacityIndices) { }
-        public int VerticesCount => Xyz.Count / 3;
-        public void AddWithFlagsVertex(float x, float y, float z, float u, float v, int color, int flags) { Xyz.Add(x); Xyz.Add(y); Xyz.Add(z); }
-        public void AddIndex(int index) => Indices.Add(index);
-        public void AddIndices(params int[] indices) => Indices.AddRange(indices);
+        public int VerticesCount { get; private set; }
+        public void AddWithFlagsVertex(float x, float y, float z, float u, float v, int color, int flags) => VerticesCount++;
+        public void AddIndex(int index) { }
+        public void AddIndices(params int[] indices) { }
     }
 
     public class TextureAtlasPosition

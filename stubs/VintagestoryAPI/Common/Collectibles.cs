@@ -24,7 +24,6 @@ namespace Vintagestory.API.Common
         protected ICoreAPI api;
         public int Id;
         public AssetLocation Code;
-        public string Class;
         public int MaxStackSize = 64;
         public int Durability;
         public float AttackPower = 0.5f;
@@ -81,13 +80,11 @@ namespace Vintagestory.API.Common
 
     public class Item : CollectibleObject
     {
-        public int ItemId => Id;
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
 
     public class Block : CollectibleObject
     {
-        public int BlockId => Id;
         public override EnumItemClass ItemClass => EnumItemClass.Block;
         public string EntityClass;
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
@@ -186,8 +183,6 @@ namespace Vintagestory.API.Common
             Collectible = collectible; Code = collectible.Code; Class = collectible.ItemClass; StackSize = stacksize;
         }
         public Block Block => Collectible as Block;
-        public Item Item => Collectible as Item;
-        public int Id => Collectible?.Id ?? 0;
         public string GetName() => Collectible?.GetHeldItemName(this) ?? Code?.ToString();
         public ItemStack Clone() => new ItemStack { Code = Code, Class = Class, StackSize = StackSize, Collectible = Collectible, Attributes = Attributes.Clone() };
         public bool ResolveBlockOrItem(IWorldAccessor world)
@@ -214,8 +209,6 @@ namespace Vintagestory.API.Common
     public class ItemSlot
     {
         public ItemStack Itemstack;
-        public bool Empty => Itemstack == null;
-        public int StackSize => Itemstack?.StackSize ?? 0;
         public virtual ItemStack TakeOut(int quantity)
         {
             if (Itemstack == null || quantity <= 0) return null;

@@ -32,7 +32,6 @@ namespace Vintagestory.API.Common
     public abstract class ModSystem
     {
         public virtual bool ShouldLoad(EnumAppSide forSide) => true;
-        public virtual double ExecuteOrder() => 0.1;
         public virtual void Start(ICoreAPI api) { }
         public virtual void AssetsFinalize(ICoreAPI api) { }
         public virtual void StartServerSide(Server.ICoreServerAPI api) { }

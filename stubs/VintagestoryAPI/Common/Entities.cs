@@ -13,11 +13,11 @@ namespace Vintagestory.API.Common.Entities
     public class EntityPos
     {
         public double X, Y, Z;
-        public float Yaw, Pitch, Roll;
+        public float Yaw, Pitch;
         public int Dimension;
         public Vec3d XYZ => new Vec3d(X, Y, Z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
-        public void SetFrom(EntityPos pos) { X = pos.X; Y = pos.Y; Z = pos.Z; Yaw = pos.Yaw; Pitch = pos.Pitch; Roll = pos.Roll; Dimension = pos.Dimension; }
+        public void SetFrom(EntityPos pos) { X = pos.X; Y = pos.Y; Z = pos.Z; Yaw = pos.Yaw; Pitch = pos.Pitch; Dimension = pos.Dimension; }
         public double DistanceTo(Vec3d pos) => Math.Sqrt((X - pos.X) * (X - pos.X) + (Y - pos.Y) * (Y - pos.Y) + (Z - pos.Z) * (Z - pos.Z));
         /// <summary>Unit view vector: yaw 0 looks along +Z, yaw 90° along +X, a positive pitch looks down.</summary>
         public Vec3f GetViewVector()
@@ -30,12 +30,11 @@ namespace Vintagestory.API.Common.Entities
     public class EntityDespawnData
     {
         public EnumDespawnReason Reason;
-        public DamageSource DamageSourceForDeath;
     }
 
     public class EntityControls
     {
-        public bool ShiftKey, CtrlKey, Sneak;
+        public bool ShiftKey, CtrlKey;
     }
 
     public class EntityStats
@@ -48,7 +47,6 @@ namespace Vintagestory.API.Common.Entities
         }
         public void Remove(string category, string code) { if (cats.TryGetValue(category, out var c)) c.Remove(code); }
         public float GetBlended(string category) => 1 + (cats.TryGetValue(category, out var c) ? c.Values.Sum() : 0);
-        public IEnumerable<KeyValuePair<string, float>> Modifiers(string category) => cats.TryGetValue(category, out var c) ? c : Enumerable.Empty<KeyValuePair<string, float>>();
     }
 
     public class EntityClientProperties
@@ -148,7 +146,6 @@ namespace Vintagestory.API.Common.Entities
         public IAnimationManager AnimManager;
         public AssetLocation Code => Properties?.Code;
         public Cuboidf SelectionBox => new Cuboidf(-Properties.HitBoxSize.X / 2, 0, -Properties.HitBoxSize.X / 2, Properties.HitBoxSize.X / 2, Properties.HitBoxSize.Y, Properties.HitBoxSize.X / 2);
-        public Cuboidf CollisionBox => SelectionBox;
         public bool IsOnFire
         {
             get => WatchedAttributes.GetBool("onFire");
@@ -182,7 +179,7 @@ namespace Vintagestory.API.Common.Entities
         {
             if (!Alive) return;
             Alive = false;
-            World.DespawnEntity(this, new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSourceForDeath });
+            World.DespawnEntity(this, new EntityDespawnData { Reason = reason });
         }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
         public virtual void OnReceivedServerPos(bool isTeleport) { }
@@ -220,13 +217,7 @@ namespace Vintagestory.API.Common
         public IPlayer Player;
         public Vec3d LocalEyePos = new Vec3d(0, 1.6, 0);
         public Vec3d CameraPos => Pos.XYZ.Add(LocalEyePos.X, LocalEyePos.Y, LocalEyePos.Z);
-        public override bool TryGiveItemStack(ItemStack itemstack)
-        {
-            var slot = Player?.InventoryManager?.ActiveHotbarSlot;
-            return slot != null && GiveTo(slot, itemstack);
-        }
-        /// <summary>Hook the host fills to put a stack into the player's inventory.</summary>
-        public Func<ItemSlot, ItemStack, bool> GiveTo = (slot, st) => false;
+        public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager?.TryGiveItemstack(itemstack) ?? false;
         public override string GetName() => Player?.PlayerName ?? "player";
     }
 }

@@ -87,6 +87,7 @@ namespace Vintagestory.API.Common
     public interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
+        bool TryGiveItemstack(ItemStack itemstack);
     }
 
     public interface IPlayer

@@ -14,8 +14,6 @@ namespace Vintagestory.API.Config
     /// </summary>
     public static class Lang
     {
-        /// <summary>The language Get uses.</summary>
-        public static string CurrentLocale = "en";
         static readonly Dictionary<string, Dictionary<string, string>> byLang = new Dictionary<string, Dictionary<string, string>>();
 
         /// <summary>Merges every &lt;assetsRoot&gt;/&lt;domain&gt;/lang/&lt;langCode&gt;.json (a flat object of key to text).</summary>
@@ -33,7 +31,7 @@ namespace Vintagestory.API.Config
             }
         }
 
-        public static string Get(string key, params object[] args) => GetL(CurrentLocale, key, args);
+        public static string Get(string key, params object[] args) => GetL("en", key, args);
 
         public static string GetL(string langCode, string key, params object[] args)
         {

@@ -11,9 +11,8 @@ namespace Vintagestory.API.Datastructures
 {
     public interface ITreeAttribute
     {
-        object this[string key] { get; set; }
+        object this[string key] { get; }
         string[] Keys { get; }
-        int Count { get; }
         bool HasAttribute(string key);
         void RemoveAttribute(string key);
 
@@ -23,7 +22,6 @@ namespace Vintagestory.API.Datastructures
         double GetDouble(string key, double defaultValue = 0);
         bool GetBool(string key, bool defaultValue = false);
         string GetString(string key, string defaultValue = null);
-        byte[] GetBytes(string key, byte[] defaultValue = null);
         ItemStack GetItemstack(string key, ItemStack defaultValue = null);
         ITreeAttribute GetTreeAttribute(string key);
         ITreeAttribute GetOrAddTreeAttribute(string key);
@@ -34,7 +32,6 @@ namespace Vintagestory.API.Datastructures
         void SetDouble(string key, double value);
         void SetBool(string key, bool value);
         void SetString(string key, string value);
-        void SetBytes(string key, byte[] value);
         void SetItemstack(string key, ItemStack value);
 
         ITreeAttribute Clone();
@@ -45,7 +42,7 @@ namespace Vintagestory.API.Datastructures
     }
 
     /// <summary>
-    /// Values are int, long, float, double, bool, string, byte[], ItemStack (stored as a clone) or a subtree. Setting
+    /// Values are int, long, float, double, bool, string, ItemStack (stored as a clone) or a subtree. Setting
     /// null removes the key. Numeric getters convert between the numeric kinds; a missing or other-typed value gives
     /// the default.
     /// </summary>
@@ -53,14 +50,9 @@ namespace Vintagestory.API.Datastructures
     {
         protected readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        public object this[string key]
-        {
-            get => values.TryGetValue(key, out var v) ? v : null;
-            set => Put(key, value is ItemStack st ? st.Clone() : value);
-        }
+        public object this[string key] => values.TryGetValue(key, out var v) ? v : null;
 
         public string[] Keys { get { var k = new string[values.Count]; values.Keys.CopyTo(k, 0); return k; } }
-        public int Count => values.Count;
         public bool HasAttribute(string key) => values.ContainsKey(key);
         public void RemoveAttribute(string key) { if (values.Remove(key)) Changed(key); }
 
@@ -81,7 +73,6 @@ namespace Vintagestory.API.Datastructures
         public double GetDouble(string key, double defaultValue = 0) => Num(key, out var v) ? Convert.ToDouble(v, CultureInfo.InvariantCulture) : defaultValue;
         public bool GetBool(string key, bool defaultValue = false) => values.TryGetValue(key, out var v) && v is bool b ? b : defaultValue;
         public string GetString(string key, string defaultValue = null) => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public byte[] GetBytes(string key, byte[] defaultValue = null) => values.TryGetValue(key, out var v) && v is byte[] b ? b : defaultValue;
         public ItemStack GetItemstack(string key, ItemStack defaultValue = null) => values.TryGetValue(key, out var v) && v is ItemStack s ? s : defaultValue;
         public ITreeAttribute GetTreeAttribute(string key) => values.TryGetValue(key, out var v) ? v as ITreeAttribute : null;
 
@@ -98,14 +89,12 @@ namespace Vintagestory.API.Datastructures
         public void SetDouble(string key, double value) => Put(key, value);
         public void SetBool(string key, bool value) => Put(key, value);
         public void SetString(string key, string value) => Put(key, value);
-        public void SetBytes(string key, byte[] value) => Put(key, value);
         public void SetItemstack(string key, ItemStack value) => Put(key, value?.Clone());
 
         protected static object CloneValue(object v) => v switch
         {
             ItemStack st => st.Clone(),
             ITreeAttribute t => t.Clone(),
-            byte[] b => (byte[])b.Clone(),
             _ => v
         };
 
@@ -153,7 +142,6 @@ namespace Vintagestory.API.Datastructures
                 case double x: w.Write((byte)4); w.Write(x); break;
                 case bool x: w.Write((byte)5); w.Write(x); break;
                 case string x: w.Write((byte)6); w.Write(x); break;
-                case byte[] x: w.Write((byte)7); w.Write(x.Length); w.Write(x); break;
                 case ItemStack x: w.Write((byte)8); x.ToBytes(w); break;
                 case ITreeAttribute x: w.Write((byte)9); x.ToBytes(w); break;
                 default: throw new InvalidOperationException("Cannot store a " + v.GetType().Name + " in a tree attribute");
@@ -171,7 +159,6 @@ namespace Vintagestory.API.Datastructures
                 case 4: return r.ReadDouble();
                 case 5: return r.ReadBoolean();
                 case 6: return r.ReadString();
-                case 7: return r.ReadBytes(r.ReadInt32());
                 case 8: return ItemStack.FromBytes(r);
                 case 9: var t = new TreeAttribute(); t.FromBytes(r); return t;
                 default: throw new InvalidDataException("Unknown tree attribute tag " + tag);
@@ -190,14 +177,11 @@ namespace Vintagestory.API.Datastructures
     }
 
     /// <summary>
-    /// A tree whose changes are tracked for syncing: every setter and removal marks its key dirty and calls the
-    /// listeners of that key. The host reads and clears DirtyPaths/AllDirty, and applies server values to a client
-    /// copy with SyncFrom.
+    /// A tree whose changes are watched: every setter and removal calls the listeners of that key. The host applies
+    /// server values to a client copy with SyncFrom.
     /// </summary>
     public class SyncedTreeAttribute : TreeAttribute
     {
-        public bool AllDirty;
-        public HashSet<string> DirtyPaths = new HashSet<string>();
         readonly Dictionary<string, List<Action>> listeners = new Dictionary<string, List<Action>>();
 
         public void RegisterModifiedListener(string path, Action listener)
@@ -206,20 +190,13 @@ namespace Vintagestory.API.Datastructures
             list.Add(listener);
         }
 
+        /// <summary>Calls the listeners of that path; every setter and removal does it too.</summary>
         public void MarkPathDirty(string path)
-        {
-            DirtyPaths.Add(path);
-            Fire(path);
-        }
-
-        public void MarkAllDirty() => AllDirty = true;
-
-        protected override void Changed(string key) => MarkPathDirty(key);
-
-        void Fire(string path)
         {
             if (listeners.TryGetValue(path, out var list)) foreach (var l in list.ToArray()) l();
         }
+
+        protected override void Changed(string key) => MarkPathDirty(key);
 
         /// <summary>Makes this tree equal to src (values copied), calling the listeners of every key that changed.</summary>
         public void SyncFrom(TreeAttribute src)
@@ -234,7 +211,7 @@ namespace Vintagestory.API.Datastructures
             }
             foreach (var key in Keys)
                 if (!src.HasAttribute(key)) { values.Remove(key); changed.Add(key); }
-            foreach (var key in changed) Fire(key);
+            foreach (var key in changed) MarkPathDirty(key);
         }
     }
 
@@ -252,22 +229,11 @@ namespace Vintagestory.API.Datastructures
         public T AsObject<T>() => Exists ? Token.ToObject<T>() : default;
 
         public string AsString(string defaultValue = null) => Token is JValue v && v.Value != null ? Convert.ToString(v.Value, CultureInfo.InvariantCulture) : defaultValue;
-        public int AsInt(int defaultValue = 0) => As(defaultValue);
-        public float AsFloat(float defaultValue = 0) => As(defaultValue);
-        public bool AsBool(bool defaultValue = false) => As(defaultValue);
 
-        public JsonObject[] AsArray()
-        {
-            if (Token is not JArray arr) return null;
-            var res = new JsonObject[arr.Count];
-            for (int i = 0; i < res.Length; i++) res[i] = new JsonObject(arr[i]);
-            return res;
-        }
-
-        T As<T>(T defaultValue)
+        public float AsFloat(float defaultValue = 0)
         {
             if (Token is not JValue || !Exists) return defaultValue;
-            try { return Token.ToObject<T>(); } catch (Exception) { return defaultValue; }
+            try { return Token.ToObject<float>(); } catch (Exception) { return defaultValue; }
         }
     }
 }

@@ -9,7 +9,6 @@ namespace Vintagestory.API.MathTools
     {
         public double X, Y, Z;
 
-        public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
@@ -67,7 +66,6 @@ namespace Vintagestory.API.MathTools
         public BlockPos AddCopy(int dx, int dy, int dz) => new BlockPos(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
         public BlockPos DownCopy() => AddCopy(0, -1, 0);
-        public BlockPos UpCopy() => AddCopy(0, 1, 0);
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
 
         public override bool Equals(object obj) => obj is BlockPos p && p.X == X && p.Y == Y && p.Z == Z && p.dimension == dimension;
@@ -85,7 +83,6 @@ namespace Vintagestory.API.MathTools
         public static readonly BlockFacing UP = new BlockFacing(4, "up", 0, 1, 0);
         public static readonly BlockFacing DOWN = new BlockFacing(5, "down", 0, -1, 0);
         public static readonly BlockFacing[] ALLFACES = { NORTH, EAST, SOUTH, WEST, UP, DOWN };
-        public static readonly BlockFacing[] HORIZONTALS = { NORTH, EAST, SOUTH, WEST };
 
         public int Index { get; }
         public string Code { get; }
@@ -98,10 +95,8 @@ namespace Vintagestory.API.MathTools
         }
 
         bool IsHorizontal => Index < 4;
-        public BlockFacing Opposite => ALLFACES[IsHorizontal ? (Index + 2) % 4 : 9 - Index];
         /// <summary>Clockwise seen from above (north to east); vertical faces return themselves.</summary>
-        public BlockFacing GetCW() => IsHorizontal ? HORIZONTALS[(Index + 1) % 4] : this;
-        public BlockFacing GetCCW() => IsHorizontal ? HORIZONTALS[(Index + 3) % 4] : this;
+        public BlockFacing GetCW() => IsHorizontal ? ALLFACES[(Index + 1) % 4] : this;
 
         public static BlockFacing FromCode(string code)
         {
@@ -116,7 +111,6 @@ namespace Vintagestory.API.MathTools
     {
         public float X1, Y1, Z1, X2, Y2, Z2;
 
-        public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
 
         public Cuboidd ToDouble() => new Cuboidd(X1, Y1, Z1, X2, Y2, Z2);
@@ -126,7 +120,6 @@ namespace Vintagestory.API.MathTools
     {
         public double X1, Y1, Z1, X2, Y2, Z2;
 
-        public Cuboidd() { }
         public Cuboidd(double x1, double y1, double z1, double x2, double y2, double z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
 
         /// <summary>Moves this box by (x, y, z) and returns it.</summary>
@@ -148,26 +141,18 @@ namespace Vintagestory.API.MathTools
         public const float RAD2DEG = (float)(180 / Math.PI);
 
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 
         /// <summary>Remainder in [0, n) for a positive n, also for negative k.</summary>
         public static float Mod(float k, float n) { float r = k % n; if (r < 0) r += n; return r >= n ? 0 : r; }
         public static double Mod(double k, double n) { double r = k % n; if (r < 0) r += n; return r >= n ? 0 : r; }
-        public static int Mod(int k, int n) { int r = k % n; return r < 0 ? r + n : r; }
 
         /// <summary>Signed shortest turn from angle a to angle b, in [-PI, PI).</summary>
         public static float AngleRadDistance(float a, float b) => Mod(b - a + PI, TWOPI) - PI;
-
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * t;
     }
 
     /// <summary>Colours are packed as ints: alpha in bits 24-31, red 16-23, green 8-15, blue 0-7.</summary>
     public static class ColorUtil
     {
-        public const int WhiteArgb = -1;
-
         public static int ToRgba(int a, int r, int g, int b) => (a & 255) << 24 | (r & 255) << 16 | (g & 255) << 8 | (b & 255);
         public static int ColorFromRgba(int r, int g, int b, int a) => ToRgba(a, r, g, b);
         public static int ColorR(int color) => (color >> 16) & 255;
@@ -194,7 +179,7 @@ namespace Vintagestory.API.MathTools
         }
     }
 
-    public enum EnumTransformFunction { IDENTICAL, LINEAR }
+    public enum EnumTransformFunction { LINEAR }
 
     /// <summary>How a particle value changes over its life: LINEAR adds Factor per unit of life.</summary>
     public struct EvolvingNatFloat
