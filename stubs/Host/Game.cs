@@ -288,6 +288,7 @@ namespace Host
             }
             foreach (var e in sw.Entities.Values.ToList())
             {
+                if (e is EntityPlayer) e.Stats.DropTransient();
                 if (e is EntityPlayer || e is EntityItem) continue;
                 byte[] attrs = e.WatchedAttributes.ToBytes();
                 sw.Entities.Remove(e.EntityId);

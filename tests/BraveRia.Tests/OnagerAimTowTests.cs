@@ -37,10 +37,12 @@ namespace BraveRia.Tests
         public void Aim_TurnsTheEngineAndTheStoneLandsNearEachTarget()
         {
             var p = new Play();
-            p.Run(Spawn); p.Run(WindAndLoad);
+            p.Run(Spawn, "break 76 2 83", "give lhinsignia:fortifyblueprint-50", "craft lhinsignia:fortifyblueprint-50 game:rock-granite", "place 76 2 83");
+            p.Run(WindAndLoad);
             string o = p.Run("face 64 4 68", "mouse right shift", "look 30 4", "wait 7");
             Assert.Contains("[client chat] Aiming the onager", o);
-            Assert.Matches(@"particles \d+; highlight slot 4711: \d+ blocks", o);
+            // the stone's 2.5 circle covers 21 ground cells; the fortified block at 76 2 83 in it is added again
+            Assert.Matches(@"particles \d+; highlight slot 4711: 22 blocks", o);
             Assert.Equal(216, Deg(Server(p).Pos.Yaw), 0);
             AssertLandsNear(p.Run("mouse right", "wait 3"), 30, 4);
 

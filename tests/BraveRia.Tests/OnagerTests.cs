@@ -134,7 +134,7 @@ namespace BraveRia.Tests
             Assert.Contains("sounds/effect/latch", p.Run("as player2", "interact 2"));
             // claim access overrides the crew
             p.Run("wait 2", "interact 2");
-            Assert.DoesNotContain("Another crew", p.Run("as player3", "claim 60 0 60 70 10 70", "interact 2"));
+            Assert.Contains("animations: bladegrinding", p.Run("as player3", "claim 60 0 60 70 10 70", "interact 2", "wait 1", "anim 4"));   // player3 (entity 4) now winds
         }
 
         [Fact]

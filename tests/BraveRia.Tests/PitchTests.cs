@@ -192,9 +192,12 @@ namespace BraveRia.Tests
         {
             var p = new Play();
             p.Run(Hot);
-            string o = p.Run("spawn game:dummy 64.5 3 67.5", "use 64 3 66", "wait 0.6", "reload", "block 64 3 66", "wait 0.5", "entities");
+            string o = p.Run("spawn game:dummy 64.5 3 67.5", "tp 64.5 3 67.5", "use 64 3 66", "wait 0.6", "entities", "tp 64 3 64",
+                "reload", "block 64 3 66", "wait 0.5", "entities");
             Assert.Contains("pitchcauldron-south-tipped-lit", o);
             Assert.Contains("health 7.65 on fire", o);
+            Assert.Matches(@"game:player at 64.5 3 67.5 .* walkspeed 0.45\n", o);
+            Assert.Matches(@"game:player at 64 3 64 .* walkspeed 1\n", o);   // a restart keeps no pour's slow
             p.Run("wait 2.5", "spawn game:dummy 64.5 3 67.5", "wait 1", "reload", "wait 1");
             Assert.Contains("health 15.23 on fire", p.Run("entities"));
         }

@@ -68,7 +68,7 @@ namespace BraveRia.Tests
         public void EachSwingRestartsTheSwingAnimation()
         {
             string o = Run(Ram, Swings(1), new[] { "interact 2", "wait 0.5", "anim 2" });
-            Assert.Contains("swing@1", o);
+            Assert.Contains("animations: swing@13.5,", o);   // restarted 9 steps ago; a running one would be at 7.5
         }
 
         [Fact]

@@ -40,11 +40,15 @@ namespace Vintagestory.API.Common.Entities
     public class EntityStats
     {
         readonly Dictionary<string, Dictionary<string, float>> cats = new Dictionary<string, Dictionary<string, float>>();
+        readonly HashSet<(string, string)> transient = new HashSet<(string, string)>();
         public void Set(string category, string code, float value, bool persistent = false)
         {
             if (!cats.TryGetValue(category, out var c)) cats[category] = c = new Dictionary<string, float>();
             c[code] = value;
+            if (persistent) transient.Remove((category, code)); else transient.Add((category, code));
         }
+        /// <summary>What a save and load keeps: the modifiers set as persistent.</summary>
+        public void DropTransient() { foreach (var (cat, code) in transient) Remove(cat, code); transient.Clear(); }
         public void Remove(string category, string code) { if (cats.TryGetValue(category, out var c)) c.Remove(code); }
         public float GetBlended(string category) => 1 + (cats.TryGetValue(category, out var c) ? c.Values.Sum() : 0);
     }
