@@ -245,7 +245,7 @@ namespace BraveRia
                 vel, vel, life, gravity, size, size, model);
             // The glow value goes straight into the particle's vertex flags.
             props.VertexFlags = glow;
-            if (sizeEvolve.HasValue) props.SizeEvolve = sizeEvolve.Value;
+            if (sizeEvolve != null) props.SizeEvolve = sizeEvolve;
             props.WithTerrainCollision = true;
             capi.World.SpawnParticles(props);
         }

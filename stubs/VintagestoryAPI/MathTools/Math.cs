@@ -182,7 +182,7 @@ namespace Vintagestory.API.MathTools
     public enum EnumTransformFunction { LINEAR }
 
     /// <summary>How a particle value changes over its life: LINEAR adds Factor per unit of life.</summary>
-    public struct EvolvingNatFloat
+    public class EvolvingNatFloat
     {
         public EnumTransformFunction Transform;
         public float Factor;
