@@ -119,7 +119,7 @@ namespace BraveRia
             var b = B;
             if (b == null || b.Lit || Fuel <= 0) return;
             Fuel--;
-            burnLeft = 120f;
+            burnLeft = BlockPitchCauldron.BurnPerLog;
             Set(b.State, true);
             Sound("sounds/torch-ignite");
         }
@@ -185,10 +185,10 @@ namespace BraveRia
             // Area is called here for its setting of Impact; Burn recomputes the band on every
             // pulse.
             Area(out lo, out hi, out from, out to);
-            Resin = Math.Max(0, Resin - 16);
+            Resin = Math.Max(0, Resin - BlockPitchCauldron.MinToMix);
             // Heat survives only if another full load of 16 remains: with Resin 40 the pour leaves
             // 24 and keeps its heat, with 20 it leaves 4 and heat falls to 0.
-            heat = Resin >= 16 ? heat : 0;
+            heat = Resin >= BlockPitchCauldron.MinToMix ? heat : 0;
             Set("tipped", b.Lit);
             tippedLeft = 3f;
             pulses = Pulses;
@@ -208,34 +208,34 @@ namespace BraveRia
                     // Leftover time carries over, so a burnLeft of -0.3 becomes 119.7. With no
                     // fuel the light goes out, and b is fetched again because the block was
                     // swapped.
-                    if (Fuel > 0) { Fuel--; burnLeft += 120f; MarkDirty(); }
+                    if (Fuel > 0) { Fuel--; burnLeft += BlockPitchCauldron.BurnPerLog; MarkDirty(); }
                     else { Set(b.State, false); b = B; }
                 }
             }
 
-            if (b.State == "filled" || b.State == "hot")
+            if (b.State == BlockPitchCauldron.Filled || b.State == BlockPitchCauldron.Hot)
             {
                 // 16 units is the minimum load; below it a lit fire holds heat steady rather than
                 // raising it.
-                bool enough = Resin >= 16;
+                bool enough = Resin >= BlockPitchCauldron.MinToMix;
                 // While lit, heat climbs from 0 to 1 in 45 seconds; while unlit, a full load cools
                 // from 1 to 0 over 150 seconds.
-                if (b.Lit && enough) heat = Math.Min(1f, heat + dt / 45f);
-                else if (!b.Lit) heat = Math.Max(0f, heat - dt / 150f);
+                if (b.Lit && enough) heat = Math.Min(1f, heat + dt / BlockPitchCauldron.HeatTime);
+                else if (!b.Lit) heat = Math.Max(0f, heat - dt / BlockPitchCauldron.CoolTime);
                 // The cauldron turns hot at full heat and goes back to filled only below 0.85 or
                 // under 16 resin. A cauldron whose fire goes out therefore stays hot for about
                 // 22.5 seconds (0.15 × 150).
-                if (b.State == "filled" && enough && heat >= 1f)
+                if (b.State == BlockPitchCauldron.Filled && enough && heat >= 1f)
                 {
-                    Set("hot", b.Lit);
+                    Set(BlockPitchCauldron.Hot, b.Lit);
                     Sound("sounds/sizzle", 12);
                 }
-                else if (b.State == "hot" && (heat < 0.85f || !enough))
-                    Set("filled", b.Lit);
+                else if (b.State == BlockPitchCauldron.Hot && (heat < 0.85f || !enough))
+                    Set(BlockPitchCauldron.Filled, b.Lit);
 
                 // About one tick in ten resends the data, so the client's heat readout follows
                 // along without a packet every tick.
-                if (B?.State != "hot" && Api.World.Rand.NextDouble() < 0.1)
+                if (B?.State != BlockPitchCauldron.Hot && Api.World.Rand.NextDouble() < 0.1)
                     MarkDirty();
             }
 
@@ -250,7 +250,7 @@ namespace BraveRia
                     // After 3 seconds tipped, the puddle starts and the cauldron returns to filled
                     // or empty, depending on what the pour left.
                     puddleLeft = PuddleTime;
-                    Set(Resin > 0 ? "filled" : "empty", B.Lit);
+                    Set(Resin > 0 ? BlockPitchCauldron.Filled : BlockPitchCauldron.Empty, B.Lit);
                 }
             }
 
@@ -374,17 +374,17 @@ namespace BraveRia
             base.GetBlockInfo(forPlayer, dsc);
             var b = B;
             if (b == null) return;
-            string k = "braveria:pitch-";
-            if (b.State == "filled")
-                dsc.AppendLine(Lang.Get(k + "state-filled", Resin, 16));
-            else if (b.State == "hot")
+            string k = BlockPitchCauldron.L;
+            if (b.State == BlockPitchCauldron.Filled)
+                dsc.AppendLine(Lang.Get(k + "state-filled", Resin, BlockPitchCauldron.MinToMix));
+            else if (b.State == BlockPitchCauldron.Hot)
                 dsc.AppendLine(Lang.Get(k + "state-hot", Resin));
             else
                 dsc.AppendLine(Lang.Get(k + "state-" + b.State));
-            if (b.State == "filled")
-                dsc.AppendLine(Resin >= 16
+            if (b.State == BlockPitchCauldron.Filled)
+                dsc.AppendLine(Resin >= BlockPitchCauldron.MinToMix
                     ? Lang.Get(k + "heat", (int)(heat * 100))
-                    : Lang.Get(k + "heat-need", 16));
+                    : Lang.Get(k + "heat-need", BlockPitchCauldron.MinToMix));
             // Shows the spare pieces and the whole seconds left on the current one.
             dsc.AppendLine(Fuel > 0 || b.Lit
                 ? Lang.Get(k + "fuel", Fuel, (int)Math.Max(0, burnLeft))

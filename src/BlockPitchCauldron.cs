@@ -197,7 +197,7 @@ namespace BraveRia
                 var wood = world.GetItem(new AssetLocation("game", "firewood"));
                 // Resin is returned only in the "filled" state, and firewood is returned in any
                 // state.
-                if (resin != null && pot.Resin > 0 && State == "filled") drops.Add(new ItemStack(resin, pot.Resin));
+                if (resin != null && pot.Resin > 0 && State == Filled) drops.Add(new ItemStack(resin, pot.Resin));
                 if (wood != null && pot.Fuel > 0) drops.Add(new ItemStack(wood, pot.Fuel));
             }
             return drops.ToArray();
@@ -206,7 +206,7 @@ namespace BraveRia
         public override ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
         {
             // Whatever its state, the kettle is always picked up as empty, unlit and facing north.
-            var back = world.GetBlock(CodeWithVariants(new[] { "state", "fire", "side" }, new[] { "empty", "out", "north" }));
+            var back = world.GetBlock(CodeWithVariants(new[] { "state", "fire", "side" }, new[] { Empty, "out", "north" }));
             return new ItemStack(back ?? this);
         }
 

@@ -213,7 +213,7 @@ public class EntityOnager : Entity, IRenderer, IDisposable
             // A shot held in Rest or Winding cannot be fired, so it is dropped on the first server
             // tick through pendingAmmoDrop.
             if ((Phase == Rest || Phase == Winding) && WatchedAttributes.GetItemstack(KAmmo) != null) pendingAmmoDrop = true;
-            if (!WatchedAttributes.HasAttribute("lhoHp")) SiegeHp.Set(this, MaxHp); // a fresh engine starts at full hit points
+            if (!WatchedAttributes.HasAttribute(SiegeHp.KHp)) SiegeHp.Set(this, MaxHp); // a fresh engine starts at full hit points
         }
 
         WatchedAttributes.RegisterModifiedListener(KKind, MarkShapeModified); // re-tesselate when the loaded shot or the wheels change

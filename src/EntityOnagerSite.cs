@@ -81,7 +81,7 @@ public partial class EntityOnagerSite : Entity
         D = properties.Attributes?["durability"].AsObject<SiegeHpProps>() ?? new SiegeHpProps();
         // HP is seeded only when no value is stored yet, so a site reloaded from save keeps its
         // damage.
-        if (api.Side == EnumAppSide.Server && !WatchedAttributes.HasAttribute("lhoHp"))
+        if (api.Side == EnumAppSide.Server && !WatchedAttributes.HasAttribute(SiegeHp.KHp))
         {
             SiegeHp.Set(this, MaxHp);
         }

@@ -102,7 +102,7 @@ namespace BraveRia
                 WatchedAttributes.RemoveAttribute(KTower);
                 // HP is only set when the attribute is missing, so a damaged ram keeps its HP
                 // across saves.
-                if (!WatchedAttributes.HasAttribute("lhoHp")) SiegeHp.Set(this, MaxHp);
+                if (!WatchedAttributes.HasAttribute(SiegeHp.KHp)) SiegeHp.Set(this, MaxHp);
             }
             capi = api as ICoreClientAPI;
             if (capi != null)

@@ -304,11 +304,11 @@ public partial class GuiDialogFortZone : LhDialog
                         colors.Add(teal);
                     }
             // The second corner is hi + 1, so the outline also encloses the last row of blocks.
-            capi.World.HighlightBlocks(capi.World.Player, 4731,
+            capi.World.HighlightBlocks(capi.World.Player, ItemFortifyBlueprint.HlZone,
                 new List<BlockPos> { lo.Copy(), hi.AddCopy(1, 1, 1) },
                 [ColorUtil.ColorFromRgba(214, 170, 90, 40)],
                 EnumHighlightBlocksMode.Absolute, EnumHighlightShape.Cube, 1.0f);
-            capi.World.HighlightBlocks(capi.World.Player, 4732, cells, colors,
+            capi.World.HighlightBlocks(capi.World.Player, ItemFortifyBlueprint.HlBlocks, cells, colors,
                 EnumHighlightBlocksMode.Absolute, EnumHighlightShape.Arbitrary, 1.0f);
         }
         catch (Exception e)
@@ -324,7 +324,7 @@ public partial class GuiDialogFortZone : LhDialog
     {
         // An empty zone sends nothing and leaves the dialog open.
         if (count == 0) { Sfx.Press(); return; }
-        var ch = capi.Network.GetChannel("lhfort");
+        var ch = capi.Network.GetChannel(FortSystem.Channel);
         // The server normalizes the corners and re-checks every limit itself.
         ch.SendPacket(new FortZonePacket { X1 = lo.X, Y1 = lo.Y, Z1 = lo.Z, X2 = hi.X, Y2 = hi.Y, Z2 = hi.Z });
         Sfx.Commit();

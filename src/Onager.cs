@@ -107,7 +107,7 @@ namespace BraveRia
             double t0 = age;
             age += dt;
             // Кадр дробим на мелкие шаги, чтобы быстрый камень не проскакивал сквозь блоки при низком FPS.
-            int steps = Math.Max(1, (int)Math.Ceiling((age - t0) / (1f / 120f)));
+            int steps = Math.Max(1, (int)Math.Ceiling((age - t0) / OnagerBallistics.Dt));
             Vec3d prev = OnagerBallistics.At(start, vel, g, t0);
             for (int i = 1; i <= steps; i++)
             {

@@ -97,7 +97,7 @@ namespace BraveRia
             if (b == null) return;
             var f = b.Side;
             if (b.Lit) Flames(ToWorld(be.Pos, f, Coals));
-            if (b.State == "hot") Boil(ToWorld(be.Pos, f, Surface));
+            if (b.State == BlockPitchCauldron.Hot) Boil(ToWorld(be.Pos, f, Surface));
             // Starting is checked before stopping, so a tick does at most one of them; tipping
             // again while a previous pour is still fading restarts it with a new start time.
             if (b.State == "tipped" && !streaming) Start(b);
