@@ -311,8 +311,8 @@ namespace BraveRia
             // to one block above the cauldron.
             Vec3d start = BlockPitchCauldron.SpoutWorld(Pos, dir);
             Vec3d cv = BlockPitchCauldron.PourVelocity(pourWhere, dir);
-            var transfer = Pos.AddCopy(dir);
-            int surface = BlockPitchCauldron.Bottom(acc, transfer.X, Pos.Y, transfer.Z);
+            var front = Pos.AddCopy(dir);
+            int surface = BlockPitchCauldron.Bottom(acc, front.X, Pos.Y, front.Z);
 
             // The landing point depends on the surface height, which in turn depends on the
             // landing column, so the two are refined against each other twice.
@@ -322,15 +322,15 @@ namespace BraveRia
                 surface = BlockPitchCauldron.Bottom(acc, (int)Math.Floor(land.X), Pos.Y, (int)Math.Floor(land.Z));
             }
 
-            Vec3d to_ = BlockPitchCauldron.Landing(start, cv, surface);
-            int lx = (int)Math.Floor(to_.X), lz = (int)Math.Floor(to_.Z);
+            Vec3d landing = BlockPitchCauldron.Landing(start, cv, surface);
+            int lx = (int)Math.Floor(landing.X), lz = (int)Math.Floor(landing.Z);
 
-            lo = new BlockPos(Math.Min(transfer.X, lx), surface, Math.Min(transfer.Z, lz));
-            hi = new BlockPos(Math.Max(transfer.X, lx) + 1, Pos.Y + 1, Math.Max(transfer.Z, lz) + 1);
+            lo = new BlockPos(Math.Min(front.X, lx), surface, Math.Min(front.Z, lz));
+            hi = new BlockPos(Math.Max(front.X, lx) + 1, Pos.Y + 1, Math.Max(front.Z, lz) + 1);
 
             // from/to are the band the poured stream lands in, not the one of cubes burnt at a time.
-            from = new Vec3d(to_.X - 0.2, surface, to_.Z - 0.2);
-            to = new Vec3d(to_.X + 0.2, surface + 0.1, to_.Z + 0.2);
+            from = new Vec3d(landing.X - 0.2, surface, landing.Z - 0.2);
+            to = new Vec3d(landing.X + 0.2, surface + 0.1, landing.Z + 0.2);
             Impact = new BlockPos(lx, surface, lz);
         }
 

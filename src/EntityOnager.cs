@@ -106,11 +106,11 @@ public class EntityOnager : Entity, IRenderer, IDisposable
     {
         // The range multiplier runs from MinRangeMul at skein 0 to 1 at a full skein. For example,
         // MinRangeMul 0.5 with Skein 0.4 gives 0.5 + 0.5 × 0.4 = 0.7.
-        float texture = W.MinRangeMul + (1 - W.MinRangeMul) * Skein;
+        float rangeMul = W.MinRangeMul + (1 - W.MinRangeMul) * Skein;
         // The top speed is scaled by the square root of that multiplier, floored at 0.05, so 0.7
         // gives about 0.837 of full speed. The floor of MinSpeed × 1.001 keeps the cap strictly
         // above MinSpeed, which ServerAim relies on as the upper bound of its clamp.
-        return Math.Max(P.MinSpeed * 1.001f, P.MaxSpeedFor(s) * (float)Math.Sqrt(Math.Max(0.05f, texture)));
+        return Math.Max(P.MinSpeed * 1.001f, P.MaxSpeedFor(s) * (float)Math.Sqrt(Math.Max(0.05f, rangeMul)));
     }
     /// <summary>
     /// Spread grows from 1 at a full skein to MaxSpreadMul at a broken one. For example,

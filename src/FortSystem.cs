@@ -311,11 +311,11 @@ namespace BraveRia
         {
             try {
                 if (withItemStack?.Attributes == null || !withItemStack.Attributes.GetBool(Attr) || blockSel?.Position == null) return;
-                Block ph = withItemStack.Block;
-                if (ph == null) return;
+                Block placed = withItemStack.Block;
+                if (placed == null) return;
                 // Only the first code part is compared, so a variant that placed with a different
                 // orientation or type still matches its family.
-                string fam = ph.FirstCodePart(0);
+                string fam = placed.FirstCodePart(0);
                 // поставленный блок может оказаться и в выбранной клетке, и в соседней по грани:
                 // проверяем обе и помечаем первую с тем же семейством
                 var cands = new List<BlockPos> { blockSel.Position };
@@ -486,18 +486,18 @@ namespace BraveRia
                     ItemStack st = s?.Itemstack; if (st == null) continue;
                     // A later blueprint overwrites hp, while only the first block stack found is
                     // used.
-                    if (st.Collectible is ItemFortifyBlueprint) hp = ((ItemFortifyBlueprint)st.Collectible).Hp;
+                    if (st.Collectible is ItemFortifyBlueprint bp) hp = bp.Hp;
                     else if (block == null && st.Class == EnumItemClass.Block && st.Block != null && st.Block.Id != 0) block = st;
                 }
                 if (block == null) return;
                 // The clone keeps the block's own attributes and adds the fortification flag and
                 // HP, which OnPlaced and HpOf read back; the stack size is forced to 1 whatever
                 // the input count.
-                var stUi = block.Clone();
-                stUi.StackSize = 1;
-                stUi.Attributes.SetBool(FortSystem.Attr, true);
-                stUi.Attributes.SetInt(FortSystem.HpAttr, hp);
-                outputSlot.Itemstack = stUi;
+                var result = block.Clone();
+                result.StackSize = 1;
+                result.Attributes.SetBool(FortSystem.Attr, true);
+                result.Attributes.SetInt(FortSystem.HpAttr, hp);
+                outputSlot.Itemstack = result;
             } catch (Exception e) { api?.Logger?.Warning("[braveria] чертёж укреплений: {0}", e.Message); }
         }
     }

@@ -395,20 +395,20 @@ namespace BraveRia
                     (float)((Math.Cos(a) * p2.X + Math.Sin(a) * p3.X) * sp + n.X * 0.4),
                     (float)((Math.Cos(a) * p2.Y + Math.Sin(a) * p3.Y) * sp + n.Y * 0.4),
                     (float)((Math.Cos(a) * p2.Z + Math.Sin(a) * p3.Z) * sp + n.Z * 0.4));
-                var sp3 = new SimpleParticleProperties(1, 1, dust, hit, hit, vel, vel,
+                var spray = new SimpleParticleProperties(1, 1, dust, hit, hit, vel, vel,
                     1.8f + (float)rnd.NextDouble(), -0.005f, 0.5f * k, 0.8f * k, EnumParticleModel.Quad);
-                sp3.SizeEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, 1.8f);
-                sp3.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -55);
-                sp3.WithTerrainCollision = true;
-                world.SpawnParticles(sp3);
+                spray.SizeEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, 1.8f);
+                spray.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -55);
+                spray.WithTerrainCollision = true;
+                world.SpawnParticles(spray);
             }
             // Оседающее облако пыли, висит дольше остального.
-            var sp2 = new SimpleParticleProperties((int)(10 * k), (int)(16 * k), ColorUtil.ToRgba(90, Math.Min(255, sr + 45), Math.Min(255, sg + 42), Math.Min(255, sb + 38)),
+            var cloud = new SimpleParticleProperties((int)(10 * k), (int)(16 * k), ColorUtil.ToRgba(90, Math.Min(255, sr + 45), Math.Min(255, sg + 42), Math.Min(255, sb + 38)),
                 hit.AddCopy(-0.8 * k, -0.3, -0.8 * k), hit.AddCopy(0.8 * k, 1.2 * k, 0.8 * k),
                 new Vec3f(-0.15f, -0.05f, -0.15f), new Vec3f(0.15f, 0.08f, 0.15f), 6.5f, 0.02f, 1.2f * k, 2f * k, EnumParticleModel.Quad);
-            sp2.SizeEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, 0.8f);
-            sp2.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -14);
-            world.SpawnParticles(sp2);
+            cloud.SizeEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, 0.8f);
+            cloud.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -14);
+            world.SpawnParticles(cloud);
 
             // Искры от удара о твёрдый материал.
             if (hard)
@@ -416,12 +416,12 @@ namespace BraveRia
                 for (int i = 0; i < (int)(14 * k); i++)
                 {
                     var sv = new Vec3f(n.X * 4f + (float)(rnd.NextDouble() - 0.5) * 6, n.Y * 4f + 1.5f + (float)rnd.NextDouble() * 3, n.Z * 4f + (float)(rnd.NextDouble() - 0.5) * 6);
-                    var sp4 = new SimpleParticleProperties(1, 1, ColorUtil.ToRgba(255, 70, 190, 255), hit, hit,
+                    var spark = new SimpleParticleProperties(1, 1, ColorUtil.ToRgba(255, 70, 190, 255), hit, hit,
                         sv, sv,
                         0.35f + (float)rnd.NextDouble() * 0.35f, 1.2f, 0.05f, 0.08f, EnumParticleModel.Quad);
-                    sp4.VertexFlags = 255;
-                    sp4.WithTerrainCollision = true;
-                    world.SpawnParticles(sp4);
+                    spark.VertexFlags = 255;
+                    spark.WithTerrainCollision = true;
+                    world.SpawnParticles(spark);
                 }
             }
 
@@ -437,10 +437,10 @@ namespace BraveRia
                     capi.Event.RegisterCallback(_ =>
                     {
                         world.SpawnCubeParticles(c2, h2.AddCopy(0, -0.1, 0), 0.25f * k, 5, 0.7f, null, new Vec3f(n.X * 0.6f, -0.5f, n.Z * 0.6f));
-                        var sp5 = new SimpleParticleProperties(2, 4, dust, h2.AddCopy(-0.2, -0.2, -0.2), h2.AddCopy(0.2, 0, 0.2),
+                        var trickle = new SimpleParticleProperties(2, 4, dust, h2.AddCopy(-0.2, -0.2, -0.2), h2.AddCopy(0.2, 0, 0.2),
                             new Vec3f(-0.1f, -0.8f, -0.1f), new Vec3f(0.1f, -0.3f, 0.1f), 1.6f, 0.15f, 0.25f, 0.5f, EnumParticleModel.Quad);
-                        sp5.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -60);
-                        world.SpawnParticles(sp5);
+                        trickle.OpacityEvolve = EvolvingNatFloat.create(EnumTransformFunction.LINEAR, -60);
+                        world.SpawnParticles(trickle);
                     }, delay);
             }
 

@@ -234,7 +234,7 @@ public class OnagerSystem : ModSystem
         capi = api;
         api.Event.MouseDown += OnMouseDown;
         // Aim tick every 50 ms, wrapped through LHTicks.W.
-        api.Event.RegisterGameTickListener(LHTicks.W("Onager:214 AimTick", AimTick), 50);
+        api.Event.RegisterGameTickListener(LHTicks.W("Onager AimTick", AimTick), 50);
     }
 
     void OnMouseDown(MouseEvent e)
@@ -318,21 +318,21 @@ public class OnagerSystem : ModSystem
         BlockFilter bf = (BlockPos a, Block b) => b == null || !b.RenderPass.Equals(EnumChunkRenderPass.Meta);
         EntityFilter ef = (Entity e) => e.Alive && e.IsInteractable && e.EntityId != plr.EntityId && e is not EntityOnager && e is not EntityOnagerStone;
         capi.World.RayTraceForSelection(eye, plr.Pos.Pitch, plr.Pos.Yaw, P.AimRange, ref blk, ref ent, bf, ef);
-        Vec3d Raw;
-        if (ent?.Entity != null) Raw = ent.Entity.Pos.XYZ;
-        else if (blk?.Position != null) Raw = blk.Position.ToVec3d().Add(blk.HitPosition);
-        else { Vec3f view = plr.Pos.GetViewVector(); Raw = eye.AddCopy(view.X * P.AimRange, view.Y * P.AimRange, view.Z * P.AimRange); }
+        Vec3d raw;
+        if (ent?.Entity != null) raw = ent.Entity.Pos.XYZ;
+        else if (blk?.Position != null) raw = blk.Position.ToVec3d().Add(blk.HitPosition);
+        else { Vec3f view = plr.Pos.GetViewVector(); raw = eye.AddCopy(view.X * P.AimRange, view.Y * P.AimRange, view.Z * P.AimRange); }
 
         // A jump of more than 8 blocks (64 squared) snaps to the raw target instead of easing
         // toward it.
-        if (smoothTarget == null || smoothTarget.SquareDistanceTo(Raw) > 64)
-            smoothTarget = Raw.Clone(); // первый тик или далёкий скачок — без сглаживания
+        if (smoothTarget == null || smoothTarget.SquareDistanceTo(raw) > 64)
+            smoothTarget = raw.Clone(); // первый тик или далёкий скачок — без сглаживания
         else
         {
             // Each tick closes 35% of the remaining gap; after three ticks 0.65³ ≈ 27% of a jump
             // is left.
             const double SK = 0.35; // сглаживание рывков прицела
-            smoothTarget.Add((Raw.X - smoothTarget.X) * SK, (Raw.Y - smoothTarget.Y) * SK, (Raw.Z - smoothTarget.Z) * SK);
+            smoothTarget.Add((raw.X - smoothTarget.X) * SK, (raw.Y - smoothTarget.Y) * SK, (raw.Z - smoothTarget.Z) * SK);
         }
         Vec3d tgt = smoothTarget;
 

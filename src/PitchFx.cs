@@ -27,7 +27,7 @@ namespace BraveRia
         /// <summary>
         /// Used only as the lifetime of the glowing ember quads that rise off the stream.
         /// </summary>
-        const float Tail = 0.7f;
+        const float EmberLife = 0.7f;
         /// <summary>
         /// Downward acceleration in blocks per second squared used by At and Vel.
         /// </summary>
@@ -184,7 +184,7 @@ namespace BraveRia
                 // Negative gravity makes this glowing quad rise off the stream.
                 Spawn(s, 0.05, new Vec3f((float)(rnd.NextDouble() - 0.5) * 0.4f, 0.4f + (float)rnd.NextDouble() * 0.5f,
                     (float)(rnd.NextDouble() - 0.5) * 0.4f), ColorUtil.ToRgba(255, 40, 120, 255),
-                    0.04f, Tail, -0.05f, EnumParticleModel.Quad, 220);
+                    0.04f, EmberLife, -0.05f, EnumParticleModel.Quad, 220);
                 Smoke(At(tail + rnd.NextDouble() * (head - tail)), 0.6f, 60);
             }
             // impact: spatter, smoke, sizzle
@@ -337,7 +337,7 @@ namespace BraveRia
 
             if (head > tail + 0.005)
             {
-                double e = v0.Length();
+                double launchSpeed = v0.Length();
                 for (int i = 0; i <= Seg; i++)
                 {
                     double t = tail + (head - tail) * i / Seg;
@@ -345,7 +345,7 @@ namespace BraveRia
                     Vec3d vv = Vel(t);
                     double spd = Math.Max(0.1, vv.Length());
                     // thinner where the stream runs faster
-                    double rad = 0.045 * Math.Sqrt(e / spd) + 0.012 * Math.Sin(age * 13 + t * 40);
+                    double rad = 0.045 * Math.Sqrt(launchSpeed / spd) + 0.012 * Math.Sin(age * 13 + t * 40);
                     // Tapers the front over its last 0.04 s down to 60 %.
                     if (t > head - 0.04) rad *= 0.6 + 0.4 * (head - t) / 0.04;
                     // Tapers the back end only once it has left the spout.
@@ -358,7 +358,7 @@ namespace BraveRia
                     n1 = nl < 1e-4 ? new Vec3d(1, 0, 0) : new Vec3d(n1.X / nl, 0, n1.Z / nl);
                     // Cross product of n1 and f, giving the ring's second axis.
                     Vec3d n2 = new Vec3d(n1.Y * f.Z - n1.Z * f.Y, n1.Z * f.X - n1.X * f.Z, n1.X * f.Y - n1.Y * f.X);
-                    double laz = 0.012 * Math.Sin(age * 9 + t * 25);   // sinuous drift, tiny and coherent
+                    double drift = 0.012 * Math.Sin(age * 9 + t * 25);   // sinuous drift, tiny and coherent
                     double drive = t * 2.2 - age * 1.6;                // texture scrolls along the stream
                     // Keeps only the fractional part, so V stays in 0 to 1 as the texture scrolls.
                     float vTex = (float)(drive - Math.Floor(drive));
@@ -367,9 +367,9 @@ namespace BraveRia
                     for (int k = 0; k <= Sides; k++)
                     {
                         double ang = 2 * Math.PI * k / Sides;
-                        double ox = (Math.Cos(ang) * n1.X + Math.Sin(ang) * n2.X) * rad + n1.X * laz;
+                        double ox = (Math.Cos(ang) * n1.X + Math.Sin(ang) * n2.X) * rad + n1.X * drift;
                         double oy = (Math.Cos(ang) * n1.Y + Math.Sin(ang) * n2.Y) * rad;
-                        double oz = (Math.Cos(ang) * n1.Z + Math.Sin(ang) * n2.Z) * rad + n1.Z * laz;
+                        double oz = (Math.Cos(ang) * n1.Z + Math.Sin(ang) * n2.Z) * rad + n1.Z * drift;
                         mesh.AddWithFlagsVertex((float)(p.X - origin.X + ox), (float)(p.Y - origin.Y + oy), (float)(p.Z - origin.Z + oz),
                             hot.x1 + du * k / Sides, hot.y1 + dv * vTex, color, 110);
                     }

@@ -111,10 +111,10 @@ namespace BraveRia
         {
             if (!(World.GetEntityById(TowerId) is EntityAgent t) || !t.Alive) { Release(null); return; }
             EntityPos p = e.Pos;
-            Vec3d tp = t.Pos.XYZ, hp = Hitch();
+            Vec3d tp = t.Pos.XYZ, hitch = Hitch();
             // The tow breaks when the horizontal distance exceeds TowBreak or the height
             // difference exceeds 4.
-            if (Math.Sqrt((tp.X - hp.X) * (tp.X - hp.X) + (tp.Z - hp.Z) * (tp.Z - hp.Z)) > P.TowBreak || Math.Abs(tp.Y - p.Y) > 4) { Release("siege-tow-lost"); return; }
+            if (Math.Sqrt((tp.X - hitch.X) * (tp.X - hitch.X) + (tp.Z - hitch.Z) * (tp.Z - hitch.Z)) > P.TowBreak || Math.Abs(tp.Y - p.Y) > 4) { Release("siege-tow-lost"); return; }
 
             double dx = p.X - tp.X, dz = p.Z - tp.Z;
             // Turning waits until the tower is more than 0.5 away horizontally (0.25 squared), so
@@ -139,10 +139,10 @@ namespace BraveRia
 
             Vec3d f = Fwd(p.Yaw);
             // Recomputed because the turn above may have moved the hitch.
-            hp = Hitch();
+            hitch = Hitch();
             // Signed slack: how far the tower is ahead of (positive) or behind (negative) the
             // hitch along forward.
-            double spare = (tp.X - hp.X) * f.X + (tp.Z - hp.Z) * f.Z;
+            double spare = (tp.X - hitch.X) * f.X + (tp.Z - hitch.Z) * f.Z;
             if (Math.Abs(spare) <= 0.35) return;
             // Within 0.35 nothing moves; beyond that, the step is the excess capped by speed.
             // Example: slack 1.0, TowSpeed 1.75, dt 0.05 gives min(0.65, 0.0875) = 0.0875 forward.
