@@ -1030,9 +1030,9 @@ public class EntityOnager : Entity, IRenderer, IDisposable
         else { var wheels = World.GetItem(new AssetLocation("lorrivel", "onagerwheels")); if (wheels != null) list.Add(new WorldInteraction { ActionLangCode = "lorrivel:onager-help-wheels", MouseButton = EnumMouseButton.Right, Itemstacks = new[] { new ItemStack(wheels, 1) } }); }
     }
 
-    public override Vintagestory.API.Client.WorldInteraction[] GetInteractionHelp(IClientWorldAccessor world, EntitySelection es, IClientPlayer player)
+    public override WorldInteraction[] GetInteractionHelp(IClientWorldAccessor world, EntitySelection es, IClientPlayer player)
     {
-        var list = new List<Vintagestory.API.Client.WorldInteraction>();
+        var list = new List<WorldInteraction>();
         switch (Phase)
         {
             case Rest:

@@ -101,7 +101,7 @@ public partial class EntityOnagerSite : Entity
     {
         // The result is then stripped of animations.
         entityShape = entityShape.Clone();
-        entityShape.Animations = System.Array.Empty<Animation>();
+        entityShape.Animations = Array.Empty<Animation>();
         entityShape.AnimationsByCrc32 = new Dictionary<uint, Animation>();
 
         var hide = new HashSet<string>(StringComparer.Ordinal);
@@ -472,7 +472,7 @@ public partial class EntityOnagerSite : Entity
     string MissingText(int s, string lang)
     {
         lang ??= "ru";
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         var mats = P.Stages[s].Materials ?? new OnagerSiteMaterial[0];
         for (int i = 0; i < mats.Length; i++)
         {
@@ -503,7 +503,7 @@ public partial class EntityOnagerSite : Entity
         // Past the final stage there is nothing to bring or strike, so no hints are shown.
         if (stage >= P.Stages.Length)
         {
-            return System.Array.Empty<WorldInteraction>();
+            return Array.Empty<WorldInteraction>();
         }
         // The cache is reused only while the stage and every deposited count are unchanged.
         int key = HelpKey(stage);
@@ -570,7 +570,7 @@ public partial class EntityOnagerSite : Entity
 
     public override string GetInfoText()
     {
-        var sb = new System.Text.StringBuilder(base.GetInfoText());
+        var sb = new StringBuilder(base.GetInfoText());
         int s = Stage;
         if (s < P.Stages.Length)
         {
